@@ -21,8 +21,8 @@ namespace stereo
         static string Parameter2;
         //***********************************
 
-        static string Ftp_Url = "ftp://203.0.113.10/";
-        static string URL = "http://203.0.113.10/";
+        static string Ftp_Url = Environment.GetEnvironmentVariable("PELNEVAN_FTP_URL") ?? "ftp://203.0.113.10/";
+        static string URL = Environment.GetEnvironmentVariable("PELNEVAN_URL") ?? "http://203.0.113.10/";
         static string DSP_Folder = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Pelnevan\\GLMv2\\DSP";
         static string MACADDRESS;
         static string SESSIONID;
@@ -120,16 +120,16 @@ namespace stereo
         }
         static string GetSessionID()
         {
-            string ss = client.DownloadString("http://203.0.113.10//stereo//sessionid.php");
+            string ss = client.DownloadString(URL + "stereo/sessionid.php");
             return ss;
         }
         static bool InsertOrUpdateDB(string MacAddress, string SessionId)
         {
-            string Host = "db-host.example";
+            string Host = Environment.GetEnvironmentVariable("PELNEVAN_DB_HOST") ?? "db-host.example";
             int Port = 3306;
             string Database = "PelnevanCloud";
             string Username = "root";
-            string Password = "<DB_PASSWORD>";
+            string Password = Environment.GetEnvironmentVariable("PELNEVAN_DB_PASSWORD") ?? "<DB_PASSWORD>";
 
             string ConnectionString = "Server=" + Host + ";" + "Port=" + Port + ";" + "Database=" + Database +
                 ";" + "Uid=" + Username + ";" + "password=" + Password + ";";
@@ -326,7 +326,7 @@ namespace stereo
             #endregion
 
             #region Check mkdir
-            string temp = client.DownloadString("http://203.0.113.10//stereo//makedir.php");
+            string temp = client.DownloadString(URL + "stereo/makedir.php");
             if (temp != "1")
             {
                 Console.WriteLine("ERROR(client): Server failed to create unique folder for client!");

@@ -74,7 +74,7 @@ class Pages(BaseHTTPRequestHandler):
         if length:
             self.rfile.read(length)
         url = urlsplit(self.path)
-        page = url.path.strip("/").replace("//", "/")
+        page = url.path.strip("/")
         query = {k: v[0] for k, v in parse_qs(url.query).items()}
         cookie = SimpleCookie(self.headers.get("Cookie", ""))
         session = cookie["session"].value if "session" in cookie else None
@@ -102,11 +102,7 @@ class Pages(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(body)
 
-    def __getattr__(self, name):
-        # WebClientWithCookies sends its requests as "Post": every method gets the same pages
-        if name.startswith("do_"):
-            return self.answer
-        raise AttributeError(name)
+    do_GET = do_POST = answer  # WebClientWithCookies posts, the autocal.txt download gets
 
 
 def main():

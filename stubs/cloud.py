@@ -33,10 +33,15 @@ def mac_of(session):
         db.close()
 
 
+def folder_of(session):
+    """The session's upload folder, UPLOAD/user-MAC/SESSION, or None when the session has no row."""
+    mac = session and mac_of(session)
+    return mac and os.path.join(UPLOAD, "user-" + mac, session)
+
+
 def uploads(session):
     """The files uploaded for a session, or None while its folder does not exist."""
-    mac = session and mac_of(session)
-    folder = mac and os.path.join(UPLOAD, "user-" + mac, session)
+    folder = folder_of(session)
     if not folder or not os.path.isdir(folder):
         return None
     return sorted(glob.glob(os.path.join(folder, "*.zip")))
@@ -84,10 +89,10 @@ class Pages(BaseHTTPRequestHandler):
             body = session.encode()
             headers.append(("Set-Cookie", "session=%s; Path=/" % session))
         elif page == "stereo/makedir.php":
-            mac = session and mac_of(session)
-            if mac:
-                os.makedirs(os.path.join(UPLOAD, "user-" + mac, session), exist_ok=True)
-            body = b"1" if mac else b"0"
+            folder = folder_of(session)
+            if folder:
+                os.makedirs(folder, exist_ok=True)
+            body = b"1" if folder else b"0"
         elif page == "stereo/autocal.php":
             body = autocal(query.get("c_session", "")).encode()
         elif page == "stereo/stereo.php":

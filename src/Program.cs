@@ -128,7 +128,7 @@ namespace stereo
             string Host = Environment.GetEnvironmentVariable("PELNEVAN_DB_HOST") ?? "db-host.example";
             int Port = 3306;
             string Database = "PelnevanCloud";
-            string Username = "root";
+            string Username = Environment.GetEnvironmentVariable("PELNEVAN_DB_USER") ?? "root";
             string Password = Environment.GetEnvironmentVariable("PELNEVAN_DB_PASSWORD") ?? "<DB_PASSWORD>";
 
             string ConnectionString = "Server=" + Host + ";" + "Port=" + Port + ";" + "Database=" + Database +

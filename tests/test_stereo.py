@@ -26,10 +26,10 @@ def dsp(home, wavs=("left.wav", "right.wav")):
     return folder
 
 
-def run(home, *args, prefix=(), out=OUT, http=1, ftp=1, db_password=DB_PASSWORD):
+def run(home, *args, prefix=(), out=OUT, http=1, ftp=1, db_user="root", db_password=DB_PASSWORD):
     env = dict(os.environ, HOME=str(home), MONO_IOMAP="all", PELNEVAN_URL="http://127.0.0.1:%d/" % http,
                PELNEVAN_FTP_URL="ftp://127.0.0.1:%d/" % ftp, PELNEVAN_DB_HOST="127.0.0.1",
-               PELNEVAN_DB_PASSWORD=db_password)
+               PELNEVAN_DB_USER=db_user, PELNEVAN_DB_PASSWORD=db_password)
     return subprocess.run([*prefix, "mono", os.path.join(out, "stereo.exe"), *args], env=env,
                           capture_output=True, text=True, timeout=60)
 
@@ -114,8 +114,13 @@ def calibration(cloud, tmp_path_factory):
     for name, text in (("notes.doc", "not a measurement"), ("old.gra", "stale result")):
         with open(os.path.join(folder, name), "w") as f:
             f.write(text)
+    db = pymysql.connect(host="127.0.0.1", user="root", password=DB_PASSWORD)
+    with db.cursor() as cur:  # the client registers through an account that may only call SP_Insert
+        cur.execute("CREATE OR REPLACE USER stereo@localhost IDENTIFIED BY 'client'")
+        cur.execute("GRANT EXECUTE ON PROCEDURE PelnevanCloud.SP_Insert TO stereo@localhost")
+    db.close()
     before = set(uploads.glob("*/*"))
-    r = run(home, "48000", "2", http=http, ftp=ftp)
+    r = run(home, "48000", "2", http=http, ftp=ftp, db_user="stereo", db_password="client")
     assert r.returncode == 0, r.stdout + r.stderr
     [upload] = set(uploads.glob("*/*")) - before
     return folder, upload, upload.parent.name[len("user-"):], upload.name

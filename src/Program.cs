@@ -305,7 +305,16 @@ namespace stereo
             #endregion
 
             MACADDRESS = GetMac();
-            SESSIONID = GetSessionID();
+            try
+            {
+                SESSIONID = GetSessionID();
+            }
+            catch (WebException)
+            {
+                Console.WriteLine("ERROR(client): Failed to get a session from Pelnevan Cloud!");
+                CreateErrorTXT(DSP_Folder + "\\error.txt", "ERROR(client): Failed to get a session from Pelnevan Cloud!");
+                Environment.Exit(1);
+            }
 
             #region zip file
             if (!CreateZipFile(DSP_Folder, GLM_UserFolder_stereo, File_ToUpload_zip))
@@ -326,7 +335,15 @@ namespace stereo
             #endregion
 
             #region Check mkdir
-            string temp = client.DownloadString(URL + "stereo/makedir.php");
+            string temp;
+            try
+            {
+                temp = client.DownloadString(URL + "stereo/makedir.php");
+            }
+            catch (WebException)
+            {
+                temp = "0";
+            }
             if (temp != "1")
             {
                 Console.WriteLine("ERROR(client): Server failed to create unique folder for client!");
@@ -360,12 +377,21 @@ namespace stereo
 
             #region Unzip file(s) to DSP Folder
             if (!UnzipFilesToDsp(File_ToDownload_zip, DSP_Folder))
+            {
                 Console.WriteLine("ERROR(client): Failed to extract ToDownload.zip into DSP folder!");
+                Environment.Exit(1);
+            }
             #endregion
        }
         #region Events Handlers
         private static void client_DownloadFileCompleted(Object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Error != null || e.Cancelled)
+            {
+                System.Console.WriteLine("ERROR(client): Download failed!");
+                CreateErrorTXT(File_Error_TXT, "ERROR(client): Download failed!");
+                Environment.Exit(1);
+            }
             FileInfo DW_info = new FileInfo(DSP_Folder + "\\DownloadingFile.cld");
             long size_cldfile = DW_info.Length;
             if (size_cldfile < 200)

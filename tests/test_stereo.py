@@ -1,5 +1,7 @@
 """End to end: mono stereo.exe against the stand-ins, every setting at 127.0.0.1."""
-import os, shutil, socket, subprocess, sys, time, zipfile
+import importlib.util, os, shutil, socket, subprocess, sys, threading, time, zipfile
+from http.server import ThreadingHTTPServer
+from urllib.parse import urlsplit
 
 import pymysql
 import pytest
@@ -180,5 +182,35 @@ def test_ftp_closed(cloud, tmp_path):
 def test_server_error_without_measurements(cloud, tmp_path):
     uploads, http, ftp = cloud
     dsp(tmp_path, wavs=())
-    run(tmp_path, "48000", "2", http=http, ftp=ftp)
+    r = run(tmp_path, "48000", "2", http=http, ftp=ftp)
+    assert r.returncode == 1
     assert error_txt(tmp_path).startswith("ERROR(server):")
+
+
+@pytest.mark.parametrize("page, message", [
+    ("sessionid.php", "ERROR(client): Failed to get a session from Pelnevan Cloud!"),
+    ("makedir.php", "ERROR(client): Server failed to create unique folder for client!"),
+    ("stereo.php", "ERROR(client): Download failed!")])
+def test_cloud_page_fails(cloud, tmp_path, monkeypatch, page, message):
+    uploads, http, ftp = cloud
+    monkeypatch.setattr(sys, "argv", ["cloud.py", str(uploads)])
+    monkeypatch.setenv("PELNEVAN_DB_HOST", "127.0.0.1")
+    monkeypatch.setenv("PELNEVAN_DB_PASSWORD", DB_PASSWORD)
+    spec = importlib.util.spec_from_file_location("cloud", os.path.join(ROOT, "stubs", "cloud.py"))
+    stub = importlib.util.module_from_spec(spec)
+    spec.loader.exec_module(stub)
+
+    class Failing(stub.Pages):  # the cloud's pages, where one answers 503
+        def answer(self):
+            if urlsplit(self.path).path.endswith(page):
+                return self.send_error(503)
+            stub.Pages.answer(self)
+        do_GET = do_POST = answer
+
+    server = ThreadingHTTPServer(("127.0.0.1", 0), Failing)
+    threading.Thread(target=server.serve_forever, daemon=True).start()
+    dsp(tmp_path)
+    r = run(tmp_path, "48000", "2", http=server.server_address[1], ftp=ftp)
+    server.shutdown()
+    assert r.returncode == 1
+    assert error_txt(tmp_path) == message + "\n"

@@ -153,6 +153,11 @@ namespace stereo
             {
                 return false;
             }
+            finally
+            {
+                cmd.Dispose();
+                conn.Dispose();
+            }
         }
         static bool Upload(string fileToUpload, string ftpURL, string MacAddress, string sessionId)//****************************Upload file via FTP
         {
@@ -178,7 +183,7 @@ namespace stereo
                     bytesRead = file.Read(buffer, 0, length);
                     ftpStream.Write(buffer, 0, bytesRead);
                     total = total + bytesRead;
-                    p = (total * 100) / (int)fi.Length;
+                    p = (int)(total * 100L / fi.Length);
 
                     Console.WriteLine("uploaded {0} of {1} bytes. {2} % completed...", total, fi.Length, p);
 
@@ -415,7 +420,8 @@ namespace stereo
         }
         private static void OnTimedEvent_timerDLAutocal(Object source, ElapsedEventArgs e)
         {
-            DownloadAutocalTxt(URL, DSP_Folder, File_Autocal_TXT);
+            if (!clientAutoclTXT.IsBusy)
+                DownloadAutocalTxt(URL, DSP_Folder, File_Autocal_TXT);
         }
         private static void OnTimedEvent_timerCheckInternet(object source, ElapsedEventArgs e)
         {

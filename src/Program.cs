@@ -120,8 +120,7 @@ namespace stereo
         }
         static string GetSessionID()
         {
-            string ss = client.DownloadString(URL + "stereo/sessionid.php");
-            return ss;
+            return client.DownloadString(URL + "stereo/sessionid.php");
         }
         static bool InsertOrUpdateDB(string MacAddress, string SessionId)
         {
@@ -219,8 +218,7 @@ namespace stereo
         }
         static string SetUrlParameters(string url,string param1,string param2)//***********************Set url parameters
         {
-            string UrlWithParameters = url + "?c_parameter1=" + param1 + "&c_parameter2=" + param2;
-            return UrlWithParameters;
+            return url + "?c_parameter1=" + param1 + "&c_parameter2=" + param2;
         }
         #region Calibration
         static void CalibrateAndDownload(string dspFolder,string url,string downloadigFile)//***********calibration

@@ -278,7 +278,7 @@ namespace stereo
             catch (IndexOutOfRangeException)
             {
                 System.Console.WriteLine("ERROR(client): Parameter is missing in stereo.exe!");
-                CreateErrorTXT(DSP_Folder + "\\error.txt", "ERROR(client): Parameter is missing in stereo.exe!");
+                CreateErrorTXT(File_Error_TXT, "ERROR(client): Parameter is missing in stereo.exe!");
                 Environment.Exit(1);
             }
             #endregion
@@ -290,7 +290,7 @@ namespace stereo
             else
             {
                 System.Console.WriteLine("ERROR(client): Internet connecton is missing!");
-                CreateErrorTXT(DSP_Folder + "\\error.txt", "ERROR(client): Internet connecton is missing!");
+                CreateErrorTXT(File_Error_TXT, "ERROR(client): Internet connecton is missing!");
                 Environment.Exit(1);
             }
             #endregion
@@ -302,7 +302,7 @@ namespace stereo
             catch (Exception)
             {
                 System.Console.WriteLine("ERROR(client): Mysql.data.dll is missing in client's machine!");
-                CreateErrorTXT(DSP_Folder + "\\error.txt", "ERROR(client): Mysql.data.dll is missing in client's machine!");
+                CreateErrorTXT(File_Error_TXT, "ERROR(client): Mysql.data.dll is missing in client's machine!");
                 Environment.Exit(1);
             }
             #endregion
@@ -315,7 +315,7 @@ namespace stereo
             catch (WebException)
             {
                 Console.WriteLine("ERROR(client): Failed to get a session from Pelnevan Cloud!");
-                CreateErrorTXT(DSP_Folder + "\\error.txt", "ERROR(client): Failed to get a session from Pelnevan Cloud!");
+                CreateErrorTXT(File_Error_TXT, "ERROR(client): Failed to get a session from Pelnevan Cloud!");
                 Environment.Exit(1);
             }
 
@@ -323,7 +323,7 @@ namespace stereo
             if (!CreateZipFile(DSP_Folder, GLM_UserFolder_stereo, File_ToUpload_zip))
             {
                 Console.WriteLine("ERROR(client): zip file couldn't be created!");
-                CreateErrorTXT(DSP_Folder + "\\error.txt", "ERROR(client): zip file couldn't be created!");
+                CreateErrorTXT(File_Error_TXT, "ERROR(client): zip file couldn't be created!");
                 Environment.Exit(1);
             }
             #endregion
@@ -332,7 +332,7 @@ namespace stereo
             if (!InsertOrUpdateDB(MACADDRESS, SESSIONID))
             {
                 Console.WriteLine("ERROR(client): Failed to insert/update database!");
-                CreateErrorTXT(DSP_Folder + "\\error.txt", "ERROR(client): Failed to insert/update database!");
+                CreateErrorTXT(File_Error_TXT, "ERROR(client): Failed to insert/update database!");
                 Environment.Exit(1);
             }
             #endregion
@@ -350,7 +350,7 @@ namespace stereo
             if (temp != "1")
             {
                 Console.WriteLine("ERROR(client): Server failed to create unique folder for client!");
-                CreateErrorTXT(DSP_Folder + "\\error.txt", "ERROR(client): Server failed to create unique folder for client!");
+                CreateErrorTXT(File_Error_TXT, "ERROR(client): Server failed to create unique folder for client!");
                 Environment.Exit(1);
             }
             #endregion
@@ -359,7 +359,7 @@ namespace stereo
             if (!Upload(File_ToUpload_zip, Ftp_Url, MACADDRESS, SESSIONID))
             {
                 Console.WriteLine("ERROR(client): Upload faild!");
-                CreateErrorTXT(DSP_Folder + "\\error.txt", "ERROR(client): Upload faild!");
+                CreateErrorTXT(File_Error_TXT, "ERROR(client): Upload faild!");
                 Environment.Exit(1);
             }
             #endregion
@@ -395,16 +395,16 @@ namespace stereo
                 CreateErrorTXT(File_Error_TXT, "ERROR(client): Download failed!");
                 Environment.Exit(1);
             }
-            FileInfo DW_info = new FileInfo(DSP_Folder + "\\DownloadingFile.cld");
+            FileInfo DW_info = new FileInfo(File_DownloadingFile_cld);
             long size_cldfile = DW_info.Length;
             if (size_cldfile < 200)
             {
-                File.Move(DSP_Folder + "\\" + "DownloadingFile.cld", DSP_Folder + "\\" + "error.txt");
+                File.Move(File_DownloadingFile_cld, File_Error_TXT);
                 System.Console.WriteLine(System.IO.File.ReadAllText(File_Error_TXT));
             }
             else
             {
-                File.Move(DSP_Folder + "\\" + "DownloadingFile.cld", DSP_Folder + "\\" + "ToDownload.zip");
+                File.Move(File_DownloadingFile_cld, File_ToDownload_zip);
                 System.Console.WriteLine("Download Completed!");
             }
 
@@ -427,7 +427,7 @@ namespace stereo
             {
                 
                     System.Console.WriteLine("ERROR(client): Internet connecton is missing!");
-                    CreateErrorTXT(DSP_Folder + "\\error.txt", "ERROR(client): Internet connecton is missing!");
+                    CreateErrorTXT(File_Error_TXT, "ERROR(client): Internet connecton is missing!");
                     Environment.Exit(1);
                 
             }
